@@ -195,14 +195,14 @@ public static class Fat32DeletedScanner
                                     : new List<RecoveryExtent>
                                     {
                                         new RecoveryExtent(
-                                            FileOffsetBytes: 0,
+                                            LogicalClusterStart: 0,
                                             ClusterCount: clustersNeeded,
-                                            FirstCluster: startCluster - 2)
+                                            PhysicalClusterStart: startCluster - 2)
                                     };
 
                                 var health = allocated
-                                    ? ClusterRecoveryHealth.MayBeOverwritten
-                                    : ClusterRecoveryHealth.IntactForReuse;
+                                    ? ClusterRecoveryHealth.HighRisk
+                                    : ClusterRecoveryHealth.Possible;
 
                                 entries.Add(new DeletedFileEntry
                                 {

@@ -272,8 +272,8 @@ public static class SignatureDeepScanner
             RawOffset = startOffset,
             FileSystem = "RAW",
             ClusterHealth = readStats.UnreadableBytes > 0
-                ? ClusterRecoveryHealth.Degraded
-                : ClusterRecoveryHealth.Full,
+                ? ClusterRecoveryHealth.HighRisk
+                : ClusterRecoveryHealth.Possible,
             ClusterHealthDetail = (kind.Extension == ".mp3"
                 ? "Candidato forense encontrado por ID3 y secuencia de frames MPEG válidos. Puede pertenecer a un archivo activo o eliminado; la ruta y fecha originales no están disponibles."
                 : "Candidato forense encontrado por firma RAW con validación estructural básica. Puede pertenecer a un archivo activo o eliminado; la ruta y fecha originales no están disponibles.") + tailDetail
