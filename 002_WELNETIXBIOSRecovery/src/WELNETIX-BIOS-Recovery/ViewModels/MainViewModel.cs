@@ -279,6 +279,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             if (busy)
             {
                 IsBusy = false;
+                _cancellation?.Dispose();
                 _cancellation = null;
                 _pauseController = null;
             }
