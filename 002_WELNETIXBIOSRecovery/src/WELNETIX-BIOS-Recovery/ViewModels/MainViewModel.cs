@@ -123,11 +123,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
         RefreshRecoverySelection();
         ProgressValue = 0;
         _cancellation = new CancellationTokenSource();
+        _pauseController = DeepScan ? new DeepScanPauseController() : null;
+        CommandManager.InvalidateRequerySuggested(); // Pausar y Cancelar se habilitan ya, sin esperar otra entrada.
         var token = _cancellation.Token;
         List<DeletedFileEntry> found;
         if (DeepScan)
         {
-            _pauseController = new DeepScanPauseController();
             var resume = _checkpoint is { } saved && saved.DriveRoot == drive.Name && saved.TotalBytes == drive.TotalSize ? saved : null;
             var progress = new Progress<DeepScanProgressInfo>(p =>
             {
@@ -208,6 +209,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         ProgressValue = 0;
         _cancellation = new CancellationTokenSource();
+        CommandManager.InvalidateRequerySuggested();
         var progress = new Progress<(int Processed, int Total, string Current)>(p =>
         {
             ProgressValue = Percent(p.Processed, p.Total);
