@@ -49,12 +49,14 @@ public class ScannerTests
         Assert.Equal("exFAT", entry.FileSystem);
     }
 
-    [Fact]
-    public async Task NtfsScanFindsUnusedRecordsWithPathsResidentDataAndRuns()
+    [Theory]
+    [InlineData(512)]
+    [InlineData(4096)]
+    public async Task NtfsScanFindsUnusedRecordsWithPathsResidentDataAndRuns(int bytesPerSector)
     {
         using var temp = new TempFolder();
         var image = temp.File("ntfs.img");
-        TestImages.WriteNtfs(image);
+        TestImages.WriteNtfs(image, bytesPerSector);
         var progress = new List<ScanProgressInfo>();
 
         var found = await NtfsMftScanner.ScanDeletedAsync(image, new SyncProgress<ScanProgressInfo>(progress.Add));

@@ -111,16 +111,16 @@ internal static class TestImages
     }
 
     /// <summary>
-    /// NTFS: clusters de 512 bytes, $MFT de 40 registros de 1 KiB en el cluster 16. El registro 30 es la
+    /// NTFS: un sector por cluster, $MFT de 40 registros de 1 KiB en el cluster 16. El registro 30 es la
     /// carpeta "Fotos"; dentro, "nota.txt" (31, $DATA residente) y "grande.bin" (32, 3 clusters desde el 200)
-    /// ya no están en uso.
+    /// ya no están en uso. El registro 33 tiene una run list dañada.
     /// </summary>
-    public static void WriteNtfs(string path)
+    public static void WriteNtfs(string path, int bytesPerSector = Sector)
     {
-        var image = new byte[256 * Sector];
+        var image = new byte[256 * bytesPerSector];
         var boot = image.AsSpan(0, Sector);
         Encoding.ASCII.GetBytes("NTFS    ").CopyTo(boot[3..]);
-        BinaryPrimitives.WriteUInt16LittleEndian(boot[11..], Sector);
+        BinaryPrimitives.WriteUInt16LittleEndian(boot[11..], (ushort)bytesPerSector);
         boot[13] = 1;
         BinaryPrimitives.WriteInt64LittleEndian(boot[48..], 16);
         boot[64] = 0xF6;
@@ -129,7 +129,7 @@ internal static class TestImages
 
         void Record(int number, ushort flags, string name, long parent, byte[]? attribute)
         {
-            var record = image.AsSpan(16 * Sector + number * 1024, 1024);
+            var record = image.AsSpan(16 * bytesPerSector + number * 1024, 1024);
             Encoding.ASCII.GetBytes("FILE").CopyTo(record);
             BinaryPrimitives.WriteUInt16LittleEndian(record[4..], 48);
             BinaryPrimitives.WriteUInt16LittleEndian(record[6..], 3);
@@ -156,7 +156,8 @@ internal static class TestImages
         Record(30, 3, "Fotos", 5, null);
         Record(31, 0, "nota.txt", 30, NtfsResident(0x80, "hola ntfs"u8.ToArray()));
         Record(32, 0, "grande.bin", 30, NtfsNonResident([0x21, 3, 200, 0, 0], NtfsLarge.Length));
-        NtfsLarge.CopyTo(image.AsSpan(200 * Sector));
+        Record(33, 1, "roto.bin", 30, NtfsNonResident([0x9F, 1, 0], 1));
+        NtfsLarge.CopyTo(image.AsSpan(200 * bytesPerSector));
         File.WriteAllBytes(path, image);
     }
 

@@ -19,6 +19,7 @@ private const uint AttributeEnd = 0xFFFFFFFF;
 private const uint AttrAttributeList = 0x20;
 private const uint AttrFileName = 0x30;
 private const uint AttrData = 0x80;
+private const int UpdateSequenceStride = 512;
 
 public static Task<List<DeletedFileEntry>> ScanDeletedAsync(
 string driveRoot,
@@ -64,7 +65,16 @@ private static List<DeletedFileEntry> ScanDeleted(
             continue;
         }
 
-        var metadata = ParseRecordMetadata(record, recordNumber);
+        RecordMetadata? metadata;
+        try
+        {
+            metadata = ParseRecordMetadata(record, recordNumber);
+        }
+        catch (Exception ex) when (ex is InvalidDataException or OverflowException)
+        {
+            // Un registro dañado se omite; el resto de la $MFT sigue analizándose.
+            metadata = null;
+        }
 
         if (metadata is not null && !string.IsNullOrWhiteSpace(metadata.Name))
         {
@@ -773,7 +783,8 @@ private static bool TryPrepareFileRecord(byte[] raw, int bytesPerSector, out byt
     var usa = ReadUInt16(prepared, usaOffset);
     for (var i = 1; i < usaCount; i++)
     {
-        var sectorEnd = i * bytesPerSector - 2;
+        // El paso de la corrección (fixup) es siempre de 512 bytes, sea cual sea el tamaño de sector.
+        var sectorEnd = i * UpdateSequenceStride - 2;
         if (sectorEnd < 0 || sectorEnd + 2 > prepared.Length)
         {
             return false;

@@ -236,7 +236,7 @@ public static class SignatureDeepScanner
             CarveMode.Bmp => FindBmpEnd(reader, startOffset, maxEnd, readStats),
             CarveMode.Gif => FindGifEnd(reader, startOffset, maxEnd, token, readStats),
             CarveMode.Mp3 => FindMp3End(reader, startOffset, maxEnd, token, readStats),
-            _ => FindTerminator(reader, startOffset + kind.Start.Length, maxEnd, kind.End, token, readStats)
+            _ => FindTerminator(reader, kind.Extension == ".jpg" ? FindJpegScanStart(reader, startOffset, maxEnd, readStats) : startOffset + kind.Start.Length, maxEnd, kind.End, token, readStats)
         };
         if (endOffset is null || endOffset.Value <= startOffset)
         {
@@ -461,6 +461,40 @@ public static class SignatureDeepScanner
             return false;
         }
         return sample[6] < 0x80 && sample[7] < 0x80 && sample[8] < 0x80 && sample[9] < 0x80;
+    }
+
+    // Los segmentos de cabecera se saltan por su longitud declarada: el EOI de una miniatura EXIF (APP1)
+    // no cierra la imagen principal. El cierre se busca desde el SOS; si la cadena no es legible, desde la firma.
+    private static long FindJpegScanStart(
+        IRawVolumeReader reader,
+        long startOffset,
+        long maxEnd,
+        CarveReadStats stats)
+    {
+        var cursor = startOffset + 2;
+        while (cursor + 4 <= maxEnd)
+        {
+            var segment = ReadTolerant(reader, cursor, 4, stats);
+            if (segment.Length < 4 || segment[0] != 0xFF)
+            {
+                break;
+            }
+
+            if (segment[1] == 0xDA)
+            {
+                return cursor;
+            }
+
+            var segmentLength = (segment[2] << 8) | segment[3];
+            if (segment[1] is 0x01 or 0xFF or >= 0xD0 and <= 0xD9 || segmentLength < 2)
+            {
+                break;
+            }
+
+            cursor += 2 + segmentLength;
+        }
+
+        return startOffset + JpegStart.Length;
     }
 
     private static long? FindTerminator(
