@@ -60,16 +60,16 @@ public static class ExFatDeletedScanner
                 if (!allocated && !IsPlausibleDeletedSet(data.AsSpan(pos, setLength))) { pos += setLength; continue; }
                 bool directory = (BitConverter.ToUInt16(data, pos + 4) & 0x10) != 0;
                 var modified = DecodeExFatDateTime(BitConverter.ToUInt32(data, pos + 12));
-                int fileName = -1; var nameOffsets = new List<int>(); for (int i = 1; i <= secondary; i++) { int p = pos + i * 32; int entryType = data[p] & 0x7f; if (entryType == 0x40 && fileName < 0) fileName = p; else if (entryType == 0x41) nameOffsets.Add(p); }
-                if (fileName < 0) { pos += setLength; continue; }
-                bool contiguous = (data[fileName + 1] & 0x02) != 0; byte nameLength = data[fileName + 3]; ulong validDataLength = BitConverter.ToUInt64(data, fileName + 8); uint validFirst = BitConverter.ToUInt32(data, fileName + 20); ulong dataLength = BitConverter.ToUInt64(data, fileName + 24);
+                int streamExtension = -1; var nameOffsets = new List<int>(); for (int i = 1; i <= secondary; i++) { int p = pos + i * 32; int entryType = data[p] & 0x7f; if (entryType == 0x40 && streamExtension < 0) streamExtension = p; else if (entryType == 0x41) nameOffsets.Add(p); }
+                if (streamExtension < 0) { pos += setLength; continue; }
+                bool contiguous = (data[streamExtension + 1] & 0x02) != 0; byte nameLength = data[streamExtension + 3]; ulong validDataLength = BitConverter.ToUInt64(data, streamExtension + 8); uint firstCluster = BitConverter.ToUInt32(data, streamExtension + 20); ulong dataLength = BitConverter.ToUInt64(data, streamExtension + 24);
                 string name = DecodeName(data, nameOffsets, nameLength);
-                if (string.IsNullOrWhiteSpace(name) || validFirst < 2) { pos += setLength; continue; }
+                if (string.IsNullOrWhiteSpace(name) || firstCluster < 2) { pos += setLength; continue; }
 
                 if (allocated && directory && name != "." && name != "..")
                 {
                     long childLength = dataLength > long.MaxValue ? long.MaxValue : (long)dataLength;
-                    pending.Enqueue(new PendingDirectory(validFirst, childLength, contiguous, Path.Combine(dir.Path, name), false));
+                    pending.Enqueue(new PendingDirectory(firstCluster, childLength, contiguous, Path.Combine(dir.Path, name), false));
                 }
 
                 else if (!allocated && !directory && dataLength > 0 && dataLength <= long.MaxValue)
@@ -79,14 +79,14 @@ public static class ExFatDeletedScanner
                     if (clustersNeeded > 0)
                     {
                         List<RecoveryExtent>? extents = null; string note;
-                        if (contiguous && (long)validFirst - 2 + clustersNeeded <= clusterCount)
+                        if (contiguous && (long)firstCluster - 2 + clustersNeeded <= clusterCount)
                         {
-                            extents = new List<RecoveryExtent> { new(0, clustersNeeded, validFirst - 2) };
+                            extents = new List<RecoveryExtent> { new(0, clustersNeeded, firstCluster - 2) };
                             note = validDataLength < dataLength ? "exFAT: entrada eliminada contigua; parte del rango pudo no contener datos válidos antes del borrado." : "exFAT: entrada eliminada contigua (NoFatChain) con nombre, cluster inicial y longitud conservados.";
                         }
                         else if (!contiguous)
                         {
-                            var fatChain = TryReadPreservedFileChain(reader, validFirst, fatOffset, clusterCount, clustersNeeded, token);
+                            var fatChain = TryReadPreservedFileChain(reader, firstCluster, fatOffset, clusterCount, clustersNeeded, token);
                             if (fatChain.Count == clustersNeeded) { extents = BuildExtents(fatChain); note = "exFAT: cadena FAT conservada; se reconstruye el archivo aunque esté fragmentado."; }
                             else note = "exFAT: el archivo estaba fragmentado pero su cadena FAT ya no está completa; no se reconstruye para evitar datos incorrectos.";
                         }
