@@ -479,7 +479,7 @@ private static AttributeListResolution ResolveAttributeListData(
     }
     catch
     {
-        // Um atributo parcial deve ser rotulado como não resolvido.
+        // Un atributo parcial debe marcarse como no resuelto.
         return new AttributeListResolution(
             metadata.SizeBytes,
             directMap,
@@ -505,7 +505,7 @@ private static AttributeListResolution ResolveAttributeListData(
             HasUnresolvedDataReferences: false);
     }
 
-    // ToList materializa uma cópia mutável do mapa primário.
+    // ToList materializa una copia mutable del mapa primario.
     var allRuns = directMap.ToList();
     long realSize = metadata.SizeBytes;
     bool compressed = metadata.IsCompressed;
@@ -518,7 +518,7 @@ private static AttributeListResolution ResolveAttributeListData(
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        // evita loops quando um atributo remete ao seu próprio registro com outro campo VCN.
+        // Evita bucles cuando un atributo remite a su propio registro con otro campo VCN.
         if (!seenReferences.Add((fragment.RecordNumber, fragment.Instance, fragment.LowestVcn)) || fragment.RecordNumber == metadata.RecordNumber)
         {
             continue;
@@ -541,7 +541,7 @@ private static AttributeListResolution ResolveAttributeListData(
                 continue;
             }
 
-            // Um fragmento válido aponta de volta ao registro onde a referência começa.
+            // Un fragmento válido apunta de vuelta al registro donde empieza la referencia.
             var baseReferenceRecord = ReadUInt64(extensionRecord, 32) & 0xFFFF_FFFFFFFFUL;
             if (baseReferenceRecord != 0 && (long)baseReferenceRecord != metadata.RecordNumber)
             {
