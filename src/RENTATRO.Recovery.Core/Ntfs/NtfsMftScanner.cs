@@ -37,7 +37,7 @@ private static List<DeletedFileEntry> ScanDeleted(
 {
     using var reader = new RawVolumeReader(driveRoot);
     var geometry = ParseBootSector(reader.Read(0, 512));
-    var mftRecord = PrepareFileRecord(reader.Read(checked(geometry.MftCluster * geometry.ClusterSize), geometry.FileRecordSize), geometry.BytesPerSector);
+    var mftRecord = PrepareFileRecord(reader.Read(checked(geometry.MftCluster * geometry.ClusterSize), geometry.FileRecordSize));
     var mftData = ParseMftDataAttribute(mftRecord);
 
     if (mftData.Runs.Count == 0 || mftData.RealSize <= 0)
@@ -60,7 +60,7 @@ private static List<DeletedFileEntry> ScanDeleted(
             break;
         }
 
-        if (!TryPrepareFileRecord(raw, geometry.BytesPerSector, out var record))
+        if (!TryPrepareFileRecord(raw, out var record))
         {
             continue;
         }
@@ -147,7 +147,7 @@ private static NtfsGeometry ParseBootSector(byte[] boot)
     var mftCluster = BinaryPrimitives.ReadInt64LittleEndian(boot.AsSpan(48, 8));
     var rawClustersPerFileRecord = unchecked((sbyte)boot[64]);
     int fileRecordSize = rawClustersPerFileRecord < 0
-        ? 1 << (0 - rawClustersPerFileRecord)
+        ? 1 << -rawClustersPerFileRecord
         : checked(rawClustersPerFileRecord * clusterSize);
 
     if (fileRecordSize <= 0 || fileRecordSize > 1024 * 1024)
@@ -535,7 +535,7 @@ private static AttributeListResolution ResolveAttributeListData(
 
             var offset = checked(fragment.RecordNumber * geometry.FileRecordSize);
             var raw = ReadMftBytes(reader, mftRuns, geometry.ClusterSize, offset, geometry.FileRecordSize);
-            if (raw.Length != geometry.FileRecordSize || !TryPrepareFileRecord(raw, geometry.BytesPerSector, out extensionRecord))
+            if (raw.Length != geometry.FileRecordSize || !TryPrepareFileRecord(raw, out extensionRecord))
             {
                 unresolved = true;
                 continue;
@@ -755,16 +755,16 @@ var guard = 0;
     return parts.Count == 0 ? prefix + name : prefix + string.Join('\\', parts) + "\\" + name;
 }
 
-private static byte[] PrepareFileRecord(byte[] raw, int bytesPerSector)
+private static byte[] PrepareFileRecord(byte[] raw)
 {
-    if (!TryPrepareFileRecord(raw, bytesPerSector, out var prepared))
+    if (!TryPrepareFileRecord(raw, out var prepared))
     {
         throw new InvalidDataException("Registro MFT inválido.");
     }
     return prepared;
 }
 
-private static bool TryPrepareFileRecord(byte[] raw, int bytesPerSector, out byte[] record)
+private static bool TryPrepareFileRecord(byte[] raw, out byte[] record)
 {
     record = Array.Empty<byte>();
     if (raw.Length < 48 || ReadUInt32(raw, 0) != FileSignature)
