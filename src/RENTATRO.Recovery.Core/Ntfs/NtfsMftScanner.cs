@@ -83,7 +83,6 @@ private static List<DeletedFileEntry> ScanDeleted(
             if (!metadata.IsInUse && metadata.Name is not "." and not "..")
             {
                 var resolvedData = ResolveAttributeListData(reader, mftData.Runs, geometry, totalRecords, metadata, cancellationToken);
-                var runs = resolvedData.DataRuns;
                 var sizeBytes = Math.Max(metadata.SizeBytes, resolvedData.SizeBytes);
 
                 entries.Add(new DeletedFileEntry
@@ -99,7 +98,7 @@ private static List<DeletedFileEntry> ScanDeleted(
                     SourceDrive = driveRoot,
                     ResidentData = metadata.ResidentData,
                     ClusterSize = geometry.ClusterSize,
-                    DataExtents = runs.Select(r => new RecoveryExtent(r.LogicalClusterStart, r.ClusterCount, r.PhysicalClusterStart)).ToArray(),
+                    DataExtents = resolvedData.DataRuns.Select(r => new RecoveryExtent(r.LogicalClusterStart, r.ClusterCount, r.PhysicalClusterStart)).ToArray(),
                     IsCompressed = metadata.IsCompressed || resolvedData.IsCompressed,
                     IsEncrypted = metadata.IsEncrypted || resolvedData.IsEncrypted,
                     IsSparse = metadata.IsSparse || resolvedData.IsSparse,

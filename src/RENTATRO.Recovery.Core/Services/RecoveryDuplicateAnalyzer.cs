@@ -17,7 +17,7 @@ public static class RecoveryDuplicateAnalyzer
         ArgumentNullException.ThrowIfNull(results);
 
         // Solo participan archivos escritos con éxito y con SHA-256 calculado.
-        var validatedFiles = results
+        return results
             .Where(r => r.Success && r.OutputPath is not null &&
                         !string.IsNullOrWhiteSpace(r.Validation?.Sha256))
             .GroupBy(r => r.Validation!.Sha256!, StringComparer.OrdinalIgnoreCase)
@@ -30,8 +30,6 @@ public static class RecoveryDuplicateAnalyzer
             .OrderByDescending(group => group.Paths.Count)
             .ThenBy(group => group.Sha256, StringComparer.Ordinal)
             .ToArray();
-
-        return validatedFiles;
     }
 }
 

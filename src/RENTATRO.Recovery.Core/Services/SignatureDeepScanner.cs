@@ -698,7 +698,7 @@ public static class SignatureDeepScanner
         var packedFields = header[10];
         if ((packedFields & 0x80) != 0)
         {
-            var globalColorTableSize = (long)3 * (1 << ((packedFields & 0x07) + 1));
+            var globalColorTableSize = 3L * (1 << ((packedFields & 0x07) + 1));
             cursor += globalColorTableSize;
         }
 
@@ -748,7 +748,7 @@ public static class SignatureDeepScanner
                     var imagePacked = imageHeader[8];
                     if ((imagePacked & 0x80) != 0)
                     {
-                        var localTableSize = (long)3 * (1 << ((imagePacked & 0x07) + 1));
+                        var localTableSize = 3L * (1 << ((imagePacked & 0x07) + 1));
                         cursor += localTableSize;
                     }
 
@@ -978,14 +978,13 @@ public static class SignatureDeepScanner
         }
 
         var bitrateBps = bitrateKbps * 1000;
-        var length = layer switch
+        frameLength = layer switch
         {
             1 => ((12 * bitrateBps / sampleRate) + padding) * 4,
             3 when version != 1 => (72 * bitrateBps / sampleRate) + padding,
             _ => (144 * bitrateBps / sampleRate) + padding
         };
-        frameLength = length;
-        return length > 0 && length <= 16_384;
+        return frameLength > 0 && frameLength <= 16_384;
     }
 
     private static int GetMp3BitrateKbps(int version, int layer, int index)
