@@ -313,7 +313,7 @@ public static class Fat32DeletedScanner
     }
 
     /// <summary>
-    /// Convierte una lista de números de cluster consecutivos en extensos extents.
+    /// Convierte una lista de números de cluster consecutivos en tramos (extents).
     /// </summary>
     private static List<RecoveryExtent> BuildExtents(IReadOnlyList<uint> chain)
     {

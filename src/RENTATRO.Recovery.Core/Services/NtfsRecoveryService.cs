@@ -4,7 +4,7 @@ using RENTATRO.Recovery.Core.Models;
 namespace RENTATRO.Recovery.Core.Services;
 
 /// <summary>
-/// Implements the NTFS recovery service type.
+/// Recovers scanned entries (NTFS, FAT32, exFAT or carved) to another disk and validates each file written.
 /// </summary>
 public sealed class NtfsRecoveryService
 {
@@ -12,7 +12,7 @@ public sealed class NtfsRecoveryService
     private readonly bool _enforceDestinationSafety;
 
     /// <summary>
-    /// Initializes the NTFS recovery service behavior.
+    /// Reads each source volume raw and refuses a destination on the same volume or physical disk.
     /// </summary>
     public NtfsRecoveryService()
     {

@@ -455,7 +455,7 @@ public static class SignatureDeepScanner
             return false;
         }
 
-        // ID3v2.4, ID3v2.3 o ID3v2.2. El tamaño de la cabecera es sinchsafe.
+        // ID3v2.4, ID3v2.3 o ID3v2.2. El tamaño de la cabecera es synchsafe.
         if (sample[3] is < 2 or > 4)
         {
             return false;
