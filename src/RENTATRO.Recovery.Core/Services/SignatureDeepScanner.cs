@@ -236,7 +236,8 @@ public static class SignatureDeepScanner
             CarveMode.Bmp => FindBmpEnd(reader, startOffset, maxEnd, readStats),
             CarveMode.Gif => FindGifEnd(reader, startOffset, maxEnd, token, readStats),
             CarveMode.Mp3 => FindMp3End(reader, startOffset, maxEnd, token, readStats),
-            _ => FindTerminator(reader, kind.Extension == ".jpg" ? FindJpegScanStart(reader, startOffset, maxEnd, readStats) : startOffset + kind.Start.Length, maxEnd, kind.End, token, readStats)
+            CarveMode.Jpeg => FindTerminator(reader, FindJpegScanStart(reader, startOffset, maxEnd, readStats), maxEnd, kind.End, token, readStats),
+            _ => FindTerminator(reader, startOffset + kind.Start.Length, maxEnd, kind.End, token, readStats)
         };
         if (endOffset is null || endOffset.Value <= startOffset)
         {
@@ -1020,7 +1021,7 @@ public static class SignatureDeepScanner
         switch (buffer[offset])
         {
             case 0xFF when Matches(buffer, offset, JpegStart):
-                return new SignatureKind(".jpg", JpegStart, JpegEnd, CarveMode.Terminator);
+                return new SignatureKind(".jpg", JpegStart, JpegEnd, CarveMode.Jpeg);
             case 0x89 when Matches(buffer, offset, PngStart):
                 return new SignatureKind(".png", PngStart, PngEnd, CarveMode.Png);
             case (byte)'%' when Matches(buffer, offset, PdfStart):
@@ -1091,6 +1092,7 @@ public static class SignatureDeepScanner
     private enum CarveMode
     {
         Terminator,
+        Jpeg,
         Png,
         Zip,
         Gif,
