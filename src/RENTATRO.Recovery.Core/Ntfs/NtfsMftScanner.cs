@@ -154,7 +154,7 @@ private static NtfsGeometry ParseBootSector(byte[] boot)
         throw new InvalidDataException("Tamaño de registro MFT inválido.");
     }
 
-    return new NtfsGeometry(bytesPerSector, clusterSize, mftCluster, fileRecordSize);
+    return new NtfsGeometry(clusterSize, mftCluster, fileRecordSize);
 }
 
 private static MftDataInfo ParseMftDataAttribute(byte[] record)
@@ -881,7 +881,7 @@ private static long ReadSignedLittleEndian(ReadOnlySpan<byte> bytes)
     return value;
 }
 
-private sealed record NtfsGeometry(int BytesPerSector, int ClusterSize, long MftCluster, int FileRecordSize);
+private sealed record NtfsGeometry(int ClusterSize, long MftCluster, int FileRecordSize);
 
 private sealed record MftDataInfo(long RealSize, List<DataRun> Runs);
 
