@@ -4,7 +4,7 @@ using RENTATRO.Recovery.Core.Models;
 namespace RENTATRO.Recovery.Core.Services;
 
 /// <summary>
-/// Recovers scanned entries (NTFS, FAT32, exFAT or carved) to another disk and validates each file written.
+/// Recupera en otro disco las entradas escaneadas (NTFS, FAT32, exFAT o talladas) y valida cada archivo escrito.
 /// </summary>
 public sealed class NtfsRecoveryService
 {
@@ -12,7 +12,7 @@ public sealed class NtfsRecoveryService
     private readonly bool _enforceDestinationSafety;
 
     /// <summary>
-    /// Reads each source volume raw and refuses a destination on the same volume or physical disk.
+    /// Lee cada volumen de origen en RAW y rechaza un destino en el mismo volumen o disco físico.
     /// </summary>
     public NtfsRecoveryService()
     {
