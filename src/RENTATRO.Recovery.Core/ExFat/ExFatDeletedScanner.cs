@@ -34,8 +34,7 @@ public static class ExFatDeletedScanner
         var results = new List<DeletedFileEntry>();
         var pending = new Queue<PendingDirectory>();
         var visited = new HashSet<uint>();
-        var queueRoot = driveRoot.TrimEnd('\\') + "\\";
-        pending.Enqueue(new PendingDirectory(rootCluster, 0, false, queueRoot, true));
+        pending.Enqueue(new PendingDirectory(rootCluster, 0, false, driveRoot.TrimEnd('\\') + "\\", true));
         long processed = 0;
 
         AllocationBitmapReader? allocationBitmap = null;
