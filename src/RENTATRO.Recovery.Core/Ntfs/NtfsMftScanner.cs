@@ -366,10 +366,10 @@ private static RecordMetadata? ParseRecordMetadata(byte[] record, long recordNum
         }
         else if (type == AttrData && nameLength == 0 && !directory)
         {
-            var flagsValue = ReadUInt16(record, offset + 12);
-            isCompressed |= (flagsValue & 0x0001) != 0;
-            isEncrypted |= (flagsValue & 0x4000) != 0;
-            isSparse |= (flagsValue & 0x8000) != 0;
+            var attributeFlags = ReadUInt16(record, offset + 12);
+            isCompressed |= (attributeFlags & 0x0001) != 0;
+            isEncrypted |= (attributeFlags & 0x4000) != 0;
+            isSparse |= (attributeFlags & 0x8000) != 0;
 
             if (!nonResident)
             {
@@ -637,7 +637,7 @@ private static DataAttributeFragment? ParseDataAttributeFragment(byte[] record, 
             var lowestVcn = ReadInt64(record, offset + 16);
             if (instance == expectedInstance && lowestVcn == expectedLowestVcn)
             {
-                var recordFlags = ReadUInt16(record, offset + 12);
+                var attributeFlags = ReadUInt16(record, offset + 12);
                 var runOffset = ReadUInt16(record, offset + 32);
                 var realSize = Math.Max(0, ReadInt64(record, offset + 48));
                 if (runOffset <= 0 || runOffset >= length)
@@ -649,9 +649,9 @@ private static DataAttributeFragment? ParseDataAttributeFragment(byte[] record, 
                 return new DataAttributeFragment(
                     realSize,
                     runs,
-                    IsCompressed: (recordFlags & 0x0001) != 0,
-                    IsEncrypted: (recordFlags & 0x4000) != 0,
-                    IsSparse: (recordFlags & 0x8000) != 0);
+                    IsCompressed: (attributeFlags & 0x0001) != 0,
+                    IsEncrypted: (attributeFlags & 0x4000) != 0,
+                    IsSparse: (attributeFlags & 0x8000) != 0);
             }
         }
 
