@@ -397,8 +397,7 @@ public static class Fat32DeletedScanner
             token.ThrowIfCancellationRequested();
             yield return current;
 
-            var fatOffsetForEntry = checked(fatOffset + (long)current * 4);
-            var next = reader.Read(fatOffsetForEntry, 4);
+            var next = reader.Read(checked(fatOffset + (long)current * 4), 4);
             if (next.Length < 4)
             {
                 break;
