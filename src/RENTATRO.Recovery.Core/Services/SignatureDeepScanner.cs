@@ -350,10 +350,7 @@ public static class SignatureDeepScanner
 
     private static bool ValidateJpegHeader(byte[] sample)
     {
-        if (sample.Length < 4
-            || sample[0] != 0xFF
-            || sample[1] != 0xD8
-            || sample[2] != 0xFF)
+        if (sample.Length < 4 || !Matches(sample, 0, JpegStart))
         {
             return false;
         }
