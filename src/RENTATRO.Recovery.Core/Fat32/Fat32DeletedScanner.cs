@@ -99,7 +99,7 @@ public static class Fat32DeletedScanner
             // Acumulador de entradas LFN eliminadas que preceden a la entrada SFN
             var pendingLfn = new List<byte[]>();
 
-            foreach (var cluster in ReadClusterChain(reader, folderCluster, fatOffset, bytesPerSector, totalClusters, token))
+            foreach (var cluster in ReadClusterChain(reader, folderCluster, fatOffset, totalClusters, token))
             {
                 token.ThrowIfCancellationRequested();
                 var clusterOffset = ClusterOffset(cluster, dataRegionOffset, clusterSize);
@@ -383,7 +383,6 @@ public static class Fat32DeletedScanner
         IRawVolumeReader reader,
         uint startCluster,
         long fatOffset,
-        int bytesPerSector,
         long totalClusters,
         CancellationToken token)
     {
