@@ -29,8 +29,8 @@ public static class ExFatDeletedScanner
         long clusterSizeLong = checked(bytesPerSector * sectorsPerCluster);
         if (clusterSizeLong <= 0 || clusterSizeLong > int.MaxValue) throw new InvalidDataException("Tamaño de cluster exFAT no compatible.");
         int clusterSize = (int)clusterSizeLong;
-        long fatOffset = checked((long)fatOffsetSector * bytesPerSector);
-        long dataRegionOffset = checked((long)clusterHeapOffset * bytesPerSector);
+        long fatOffset = checked(fatOffsetSector * bytesPerSector);
+        long dataRegionOffset = checked(clusterHeapOffset * bytesPerSector);
         var results = new List<DeletedFileEntry>();
         var pending = new Queue<PendingDirectory>();
         var visited = new HashSet<uint>();
@@ -236,7 +236,7 @@ public static class ExFatDeletedScanner
             for (long i = 0; i < clusters && ms.Length < MaxDirectoryBytes; i++)
             {
                 token.ThrowIfCancellationRequested();
-                uint cluster = checked((uint)((long)dir.FirstCluster + i));
+                uint cluster = checked((uint)(dir.FirstCluster + i));
                 if (cluster < 2 || cluster - 2 >= clusterCount) break;
                 AppendCluster(reader, ms, cluster, dataRegionOffset, clusterSize);
             }

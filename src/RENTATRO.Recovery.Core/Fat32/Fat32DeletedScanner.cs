@@ -358,7 +358,7 @@ public static class Fat32DeletedScanner
         {
             token.ThrowIfCancellationRequested();
             var batch = (int)Math.Min(16_384, clustersNeeded - processed);
-            var rangeStart = checked((long)firstCluster + processed);
+            var rangeStart = checked(firstCluster + processed);
             var entries = checked(reader.Read(fatOffset + rangeStart * 4, batch * 4));
             if (entries.Length != batch * 4)
             {

@@ -207,7 +207,7 @@ public static partial class RecoveredFileValidationService
         while (fs.Position + 12 <= fs.Length)
         {
             var dataLength = ReadUInt32BigEndian(fs);
-            if (dataLength > int.MaxValue || fs.Position + ChunkTypeLength + (long)dataLength + CrcLength > fs.Length)
+            if (dataLength > int.MaxValue || fs.Position + ChunkTypeLength + dataLength + CrcLength > fs.Length)
                 return false;
 
             if (fs.Read(typeBytes) != typeBytes.Length)
