@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using RENTATRO.Recovery.Core.LowLevel;
 using RENTATRO.Recovery.Core.Models;
 using System.Buffers.Binary;
-using System.Runtime.CompilerServices;
 using System.Linq;
 using System.IO;
 using System.Text;
