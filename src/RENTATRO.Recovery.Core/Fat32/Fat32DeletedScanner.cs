@@ -17,7 +17,7 @@ public static class Fat32DeletedScanner
     /// Escanea un volumen FAT32 en busca de entradas de archivo eliminadas.
     /// </summary>
     /// <param name="driveRoot">Letra de unidad o ruta raíz del volumen.</param>
-    /// <param name="progress">Progreso opcional por clusters leídos y entradas inspeccionadas.</param>
+    /// <param name="progress">Progreso opcional por directorios leídos y entradas inspeccionadas.</param>
     /// <param name="cancellationToken">Cancelación del escaneo.</param>
     /// <returns>Lista de entradas de archivo eliminadas.</returns>
     public static Task<List<DeletedFileEntry>> ScanDeletedAsync(
@@ -85,7 +85,7 @@ public static class Fat32DeletedScanner
         var pendingDirectories = new Queue<(uint Cluster, string RelativePath)>();
         pendingDirectories.Enqueue((rootCluster, driveRoot.TrimEnd('\\') + "\\"));
 
-        long clustersRead = 0;
+        long directoriesRead = 0;
 
         while (pendingDirectories.Count > 0)
         {
@@ -240,8 +240,8 @@ public static class Fat32DeletedScanner
                 }
             }
 
-            clustersRead++;
-            progress?.Report(new ScanProgressInfo(clustersRead, Math.Max(clustersRead, clustersRead + pendingDirectories.Count), entries.Count));
+            directoriesRead++;
+            progress?.Report(new ScanProgressInfo(directoriesRead, Math.Max(directoriesRead, directoriesRead + pendingDirectories.Count), entries.Count));
         }
 
         return entries;
