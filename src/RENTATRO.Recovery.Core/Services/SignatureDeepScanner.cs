@@ -90,13 +90,13 @@ public static class SignatureDeepScanner
         using var reader = readerFactory(driveRoot);
         var results = resumeCheckpoint is null ? new List<DeletedFileEntry>() : resumeCheckpoint.Results.ToList();
         var carry = Array.Empty<byte>();
-        var carryStartOffset = Math.Max(0L, (resumeCheckpoint?.NextOffset ?? 0L) - SignatureOverlap);
+        var nextOffset = Math.Max(0L, (resumeCheckpoint?.NextOffset ?? 0L) - SignatureOverlap);
         var lastCarvedEndOffset = results.Count == 0 ? -1L : results.Max(static result => result.RawOffset + result.SizeBytes);
         var unreadableBytes = resumeCheckpoint?.UnreadableBytes ?? 0L;
         var readErrors = resumeCheckpoint?.ReadErrors ?? 0;
         var stopwatch = Stopwatch.StartNew();
 
-        while (carryStartOffset < totalBytes)
+        while (nextOffset < totalBytes)
         {
             pauseController?.Checkpoint(token);
             if (token.IsCancellationRequested)
@@ -104,8 +104,8 @@ public static class SignatureDeepScanner
                 break;
             }
 
-            var length = (int)Math.Min(ScanChunkSize, totalBytes - carryStartOffset);
-            var read = reader.ReadTolerant(carryStartOffset, length, 256 * 1024, 0);
+            var length = (int)Math.Min(ScanChunkSize, totalBytes - nextOffset);
+            var read = reader.ReadTolerant(nextOffset, length, 256 * 1024, 0);
             var chunk = read.Data;
             unreadableBytes += read.UnreadableBytes;
             readErrors += read.ReadErrors;
@@ -120,7 +120,7 @@ public static class SignatureDeepScanner
                 Buffer.BlockCopy(carry, 0, scanBuffer, 0, carry.Length);
             }
             Buffer.BlockCopy(chunk, 0, scanBuffer, carry.Length, chunk.Length);
-            var bufferStartOffset = carryStartOffset - carry.Length;
+            var bufferStartOffset = nextOffset - carry.Length;
 
             var localIndex = 0;
             while (localIndex < scanBuffer.Length)
@@ -186,14 +186,14 @@ public static class SignatureDeepScanner
                 }
             }
 
-            carryStartOffset += chunk.Length;
+            nextOffset += chunk.Length;
             var carrySize = Math.Min(SignatureOverlap, scanBuffer.Length);
             carry = carrySize == 0 ? Array.Empty<byte>() : scanBuffer[^carrySize..];
 
-            if (stopwatch.Elapsed >= ProgressInterval || carryStartOffset >= totalBytes)
+            if (stopwatch.Elapsed >= ProgressInterval || nextOffset >= totalBytes)
             {
                 progress?.Report(new DeepScanProgressInfo(
-                    Math.Min(carryStartOffset, totalBytes), totalBytes, results.Count, unreadableBytes, readErrors));
+                    Math.Min(nextOffset, totalBytes), totalBytes, results.Count, unreadableBytes, readErrors));
                 stopwatch.Restart();
             }
 
@@ -202,7 +202,7 @@ public static class SignatureDeepScanner
                 driveRoot,
                 volumeGuid,
                 totalBytes,
-                Math.Min(carryStartOffset, totalBytes),
+                Math.Min(nextOffset, totalBytes),
                 results.ToArray(),
                 unreadableBytes,
                 readErrors,
