@@ -99,13 +99,13 @@ public static partial class RecoveredFileValidationService
 
         var hasFrameHeader = false;
         var hasScan = false;
-        var segmentMarker = -1;
+        var previousByte = -1;
 
         while (fs.ReadByte() is >= 0 and var value)
         {
-            if (segmentMarker != 0xFF)
+            if (previousByte != 0xFF)
             {
-                segmentMarker = value;
+                previousByte = value;
                 continue;
             }
 
@@ -114,13 +114,13 @@ public static partial class RecoveredFileValidationService
 
             if (hasScan && value == 0x00)
             {
-                segmentMarker = value;
+                previousByte = value;
                 continue;
             }
 
             if (value is >= 0xD0 and <= 0xD7) // RST en entropía
             {
-                segmentMarker = value;
+                previousByte = value;
                 continue;
             }
 
@@ -129,7 +129,7 @@ public static partial class RecoveredFileValidationService
                 if (!SkipJpegSegment(fs))
                     return false;
                 hasScan = true;
-                segmentMarker = -1;
+                previousByte = -1;
                 continue;
             }
 
@@ -138,13 +138,13 @@ public static partial class RecoveredFileValidationService
                 if (!SkipJpegSegment(fs))
                     return false;
                 hasFrameHeader = true;
-                segmentMarker = -1;
+                previousByte = -1;
                 continue;
             }
 
             if (value is 0x01 or 0xD8 or >= 0xD0 and <= 0xD7)
             {
-                segmentMarker = value;
+                previousByte = value;
                 continue;
             }
 
@@ -152,11 +152,11 @@ public static partial class RecoveredFileValidationService
             {
                 if (!SkipJpegSegment(fs))
                     return false;
-                segmentMarker = -1;
+                previousByte = -1;
                 continue;
             }
 
-            segmentMarker = value;
+            previousByte = value;
         }
 
         return false;
