@@ -633,25 +633,25 @@ public static class SignatureDeepScanner
                 return null;
             }
 
-            var lengthBuffer = ReadTolerant(reader, cursor, 8, stats);
-            if (lengthBuffer.Length != 8)
+            var chunkHeader = ReadTolerant(reader, cursor, 8, stats);
+            if (chunkHeader.Length != 8)
             {
                 return null;
             }
 
-            var declaredLength = ReadUInt32BigEndian(lengthBuffer, 0);
-            var totalLength = cursor + 12L + declaredLength;
-            if (totalLength > maxEnd)
+            var declaredLength = ReadUInt32BigEndian(chunkHeader, 0);
+            var chunkEnd = cursor + 12L + declaredLength;
+            if (chunkEnd > maxEnd)
             {
                 return null;
             }
 
-            if (lengthBuffer[4] == 'I' && lengthBuffer[5] == 'E' && lengthBuffer[6] == 'N' && lengthBuffer[7] == 'D')
+            if (chunkHeader[4] == 'I' && chunkHeader[5] == 'E' && chunkHeader[6] == 'N' && chunkHeader[7] == 'D')
             {
-                return declaredLength == 0 ? totalLength : null;
+                return declaredLength == 0 ? chunkEnd : null;
             }
 
-            cursor = totalLength;
+            cursor = chunkEnd;
         }
 
         return null;
