@@ -396,13 +396,13 @@ public static class Fat32DeletedScanner
             token.ThrowIfCancellationRequested();
             yield return current;
 
-            var next = reader.Read(checked(fatOffset + (long)current * 4), 4);
-            if (next.Length < 4)
+            var fatEntry = reader.Read(checked(fatOffset + (long)current * 4), 4);
+            if (fatEntry.Length < 4)
             {
                 break;
             }
 
-            current = BitConverter.ToUInt32(next, 0) & 0x0FFFFFFF;
+            current = BitConverter.ToUInt32(fatEntry, 0) & 0x0FFFFFFF;
             if (current == 0 || current == 1)
             {
                 break;
