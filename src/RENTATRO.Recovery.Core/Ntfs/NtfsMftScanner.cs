@@ -778,7 +778,7 @@ private static bool TryPrepareFileRecord(byte[] raw, out byte[] record)
         return false;
     }
 
-    var usa = ReadUInt16(prepared, usaOffset);
+    var updateSequenceNumber = ReadUInt16(prepared, usaOffset);
     for (var i = 1; i < usaCount; i++)
     {
         // El paso de la corrección (fixup) es siempre de 512 bytes, sea cual sea el tamaño de sector.
@@ -787,7 +787,7 @@ private static bool TryPrepareFileRecord(byte[] raw, out byte[] record)
         {
             return false;
         }
-        if (ReadUInt16(prepared, sectorEnd) != usa)
+        if (ReadUInt16(prepared, sectorEnd) != updateSequenceNumber)
         {
             return false;
         }
