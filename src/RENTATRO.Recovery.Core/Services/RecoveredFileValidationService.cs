@@ -538,9 +538,9 @@ public static partial class RecoveredFileValidationService
 
     private static uint Crc32Update(uint crc, ReadOnlySpan<byte> data)
     {
-        foreach (var individualByte in data)
+        foreach (var dataByte in data)
         {
-            crc ^= individualByte;
+            crc ^= dataByte;
             for (var bit = 0; bit < 8; bit++)
                 crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
         }
