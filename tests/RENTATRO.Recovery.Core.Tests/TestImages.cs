@@ -25,7 +25,8 @@ internal static class TestImages
     /// <summary>
     /// FAT32: 512 bytes por cluster, FAT en el sector 32, datos en el sector 48, raíz en el cluster 2 y
     /// la carpeta DOCS en el 3. En DOCS, "Informe final.txt" eliminado con su LFN y su cadena FAT intacta,
-    /// y "OLD.BIN" eliminado con la cadena liberada y el cluster 31 ya asignado a otro archivo.
+    /// y "OLD.BIN" eliminado tras la LFN huérfana de "Notas.txt", con la cadena liberada y el cluster 31 ya
+    /// asignado a otro archivo.
     /// </summary>
     public static void WriteFat32(string path)
     {
@@ -63,25 +64,28 @@ internal static class TestImages
             checksum = (byte)(((checksum & 1) << 7) + (checksum >> 1) + value);
         var longName = "Informe final.txt\0".PadRight(26, '\uFFFF');
         for (var part = 2; part >= 1; part--)
-        {
-            var entry = docs.Slice((2 - part) * 32, 32);
-            var chars = longName.Substring((part - 1) * 13, 13);
-            entry[0] = 0xE5;
-            entry[11] = 0x0F;
-            entry[13] = checksum;
-            for (var i = 0; i < 13; i++)
-            {
-                var at = i < 5 ? 1 + i * 2 : i < 11 ? 14 + (i - 5) * 2 : 28 + (i - 11) * 2;
-                BinaryPrimitives.WriteUInt16LittleEndian(entry[at..], chars[i]);
-            }
-        }
+            WriteDeletedLongEntry(docs.Slice((2 - part) * 32, 32), longName.Substring((part - 1) * 13, 13), checksum);
         WriteShortEntry(docs[64..], "\u00E5NFORM~1TXT", 0x20, 10, (uint)FatReport.Length);
-        WriteShortEntry(docs[96..], "\u00E5LD     BIN", 0x20, 30, 1000);
+        WriteDeletedLongEntry(docs[96..], "Notas.txt\0\uFFFF\uFFFF\uFFFF", 0x69); // 0x69: checksum de "NOTAS   TXT"
+        WriteShortEntry(docs[128..], "\u00E5LD     BIN", 0x20, 30, 1000);
 
         FatReport.AsSpan(0, 512).CopyTo(Cluster(10));
         FatReport.AsSpan(512, 512).CopyTo(Cluster(11));
         FatReport.AsSpan(1024).CopyTo(Cluster(20));
         File.WriteAllBytes(path, image);
+    }
+
+    /// <summary>Entrada LFN eliminada con 13 caracteres y el checksum de su nombre corto.</summary>
+    private static void WriteDeletedLongEntry(Span<byte> entry, string chars, byte checksum)
+    {
+        entry[0] = 0xE5;
+        entry[11] = 0x0F;
+        entry[13] = checksum;
+        for (var i = 0; i < 13; i++)
+        {
+            var at = i < 5 ? 1 + i * 2 : i < 11 ? 14 + (i - 5) * 2 : 28 + (i - 11) * 2;
+            BinaryPrimitives.WriteUInt16LittleEndian(entry[at..], chars[i]);
+        }
     }
 
     /// <summary>

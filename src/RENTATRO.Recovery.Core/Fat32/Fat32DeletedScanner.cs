@@ -522,6 +522,17 @@ public static class Fat32DeletedScanner
             return null;
         }
 
+        // Todo checksum casa con algún primer byte: el perdido debe salir del primer carácter del nombre largo,
+        // sin puntos ni espacios iniciales, en mayúsculas, o ser '_' (o un byte OEM) si no cabe en un nombre corto.
+        var firstChar = longName.TrimStart('.', ' ').FirstOrDefault();
+        var firstByteMatches = firstChar < 0x80
+            ? restored[0] == ("+,;=[]".Contains(firstChar) ? '_' : char.ToUpperInvariant(firstChar))
+            : restored[0] == '_' || restored[0] >= 0x80;
+        if (!firstByteMatches)
+        {
+            return null;
+        }
+
         return longName;
     }
 
