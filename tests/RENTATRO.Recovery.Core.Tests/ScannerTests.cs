@@ -22,7 +22,7 @@ public class ScannerTests
         Assert.Equal(Path.Combine(image + "\\", "DOCS", "Informe final.txt"), report.OriginalPath);
         Assert.Equal(1200, report.SizeBytes);
         Assert.Equal([new RecoveryExtent(0, 2, 8), new RecoveryExtent(2, 1, 18)], report.DataExtents);
-        Assert.Equal(ClusterRecoveryHealth.Possible, report.ClusterHealth);
+        Assert.Equal(ClusterRecoveryHealth.HighRisk, report.ClusterHealth); // la cadena intacta sigue asignada en la FAT
         Assert.Equal("FAT32", report.FileSystem);
 
         var reused = found[1];

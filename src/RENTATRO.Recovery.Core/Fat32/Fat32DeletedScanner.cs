@@ -183,7 +183,8 @@ public static class Fat32DeletedScanner
 
                                 // Si la cadena es válida, usarla. Si no, fallback a contigua.
                                 var chainIsValid = preservedChain.Count == clustersNeeded;
-                                var allocated = !chainIsValid &&
+                                // Al borrar, FAT32 pone a cero la cadena: si aún enlaza los clusters, están asignados.
+                                var allocated = chainIsValid ||
                                                     AnyEstimatedClusterAllocated(
                                                         reader,
                                                         startCluster,
@@ -421,7 +422,7 @@ public static class Fat32DeletedScanner
         bool estimatedRangeAllocated)
     {
         var chainMessage = hasPreservedChain
-            ? "FAT32: la cadena FAT original aún es coherente; se reconstruyen también fragmentos no contiguos."
+            ? "FAT32: la cadena FAT aún enlaza los clusters y se reconstruyen también fragmentos no contiguos, pero siguen asignados y pueden pertenecer ya a otro archivo; existe riesgo alto de contenido sobrescrito."
             : estimatedRangeAllocated
                 ? "FAT32: la cadena original no está disponible y uno o más clusters del rango contiguo estimado ya están asignados; existe riesgo alto de contenido sobrescrito."
                 : "FAT32: la cadena FAT fue liberada o está incompleta; el rango contiguo estimado continúa libre actualmente, sin garantía de que no haya sido sobrescrito antes.";
