@@ -114,7 +114,7 @@ public static class ScanPreflightService
         {
             return ScanPreflightResult.Fail("La unidad no respondió correctamente durante la comprobación previa: " + ex.Message);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return ScanPreflightResult.Fail("No fue posible validar la unidad antes del escaneo: " + ex.Message);
         }
