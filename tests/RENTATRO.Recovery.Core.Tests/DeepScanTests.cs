@@ -33,15 +33,17 @@ public class DeepScanTests
         TestImages.WriteDeepScan(image);
         using var cancellation = new CancellationTokenSource();
         DeepScanCheckpoint? checkpoint = null;
+        DeepScanProgressInfo? lastProgress = null;
 
         var partial = await SignatureDeepScanner.ScanAsync(
-            image, TestImages.DeepImageLength, null, cancellation.Token,
+            image, TestImages.DeepImageLength, new SyncProgress<DeepScanProgressInfo>(p => lastProgress = p), cancellation.Token,
             checkpointSink: saved => { checkpoint = saved; cancellation.Cancel(); });
 
         Assert.Equal([".png", ".jpg"], partial.Select(f => f.Extension));
         Assert.NotNull(checkpoint);
         Assert.Equal(8L * 1024 * 1024, checkpoint.NextOffset);
         Assert.Equal(2, checkpoint.Results.Count);
+        Assert.Equal(8L * 1024 * 1024, lastProgress?.ScannedBytes);
 
         var resumed = await SignatureDeepScanner.ScanAsync(image, TestImages.DeepImageLength, resumeCheckpoint: checkpoint);
 

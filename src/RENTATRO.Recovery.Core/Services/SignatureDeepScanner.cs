@@ -209,7 +209,7 @@ public static class SignatureDeepScanner
                 DateTimeOffset.UtcNow));
         }
 
-        progress?.Report(new DeepScanProgressInfo(totalBytes, totalBytes, results.Count, unreadableBytes, readErrors));
+        progress?.Report(new DeepScanProgressInfo(Math.Min(nextOffset, totalBytes), totalBytes, results.Count, unreadableBytes, readErrors));
         return results;
     }
 
